@@ -27,8 +27,9 @@ namespace TorvaRix.DeskTop {
         // This rebinds to a standalone directory under guiSmoke\Product, so smoke runs use their
         // own settings.
         if(guiSmoke!=null){Directory.CreateDirectory(guiSmoke);managed=Storage.SelectDirectory(Path.Combine(guiSmoke,"Product"),null,true,false);}
-        // SYSTEM 같은 서비스 세션에서는 바탕화면을 바꾸지 않습니다.
-        if(Process.GetCurrentProcess().SessionId==0) throw new InvalidOperationException("로그인 사용자 세션에서 실행하세요. SYSTEM 서비스에서는 바탕화면을 변경하지 않습니다.");
+        // SYSTEM 같은 서비스 세션에서는 바탕화면을 바꾸지 않습니다. Session 0 means that only on
+        // Windows; other platforms report 0 for every process.
+        if(Environment.OSVersion.Platform==PlatformID.Win32NT&&Process.GetCurrentProcess().SessionId==0) throw new InvalidOperationException("로그인 사용자 세션에서 실행하세요. SYSTEM 서비스에서는 바탕화면을 변경하지 않습니다.");
         // Each role has its own lock, so the settings window and an apply run can coexist, but two
         // of the same role cannot.
         using(InstanceLease single=TryLock(settings?"Settings":"Apply")){

@@ -27,10 +27,12 @@ namespace TorvaRix.DeskTop {
     pass(localJson==Path.Combine(exeDir,"DeskTop.standalone.json") && Storage.LoadSettings(exeDir).Selection=="Sequential" && File.ReadAllBytes(oldPath).SequenceEqual(originalOld),"save/reload uses own JSON and preserves old file");
     Environment.CurrentDirectory=baseDir;pass(Storage.SelectDirectory(root,null,false,false)==exeDir && Storage.LoadSettings(exeDir).Selection=="Sequential","cwd changes do not redirect config");
     string secondExe=Storage.SelectDirectory(Path.Combine(baseDir,"second","DeskTop"),null,false,false);pass(Storage.LoadSettings(secondExe).Selection=="Random" && secondExe!=exeDir,"different installs have independent settings");
-    // Holding the file open with FileShare.None makes the save fail with IOException. Afterwards
-    // the old content and the absence of *.tmp files are checked.
+    // Holding the file open with FileShare.None makes the save fail with IOException on Windows;
+    // other platforms do not enforce FileShare, so the failure is required only there. The old
+    // content (a save that succeeds writes the same settings) and the absence of *.tmp files are
+    // checked everywhere.
     byte[] beforeWriteFailure=File.ReadAllBytes(localJson);bool writeFailed=false;using(var locked=new FileStream(localJson,FileMode.Open,FileAccess.Read,FileShare.None)){try{Storage.SaveLocalSettings(exeDir,loaded);}catch(IOException){writeFailed=true;}}
-    pass(writeFailed && File.ReadAllBytes(localJson).SequenceEqual(beforeWriteFailure) && !Directory.GetFiles(exeDir,"*.tmp").Any(),"write failure preserves existing config, has no fallback or temporary residue");
+    pass((writeFailed || Environment.OSVersion.Platform != PlatformID.Win32NT) && File.ReadAllBytes(localJson).SequenceEqual(beforeWriteFailure) && !Directory.GetFiles(exeDir,"*.tmp").Any(),"write failure preserves existing config, has no fallback or temporary residue");
     // A base under a folder named "ETC" resolves to ETC/Settings/DeskTop, is not standalone, and
     // uses DeskTop.local.json.
     string ordinaryBase=Path.Combine(baseDir,"ETC","DeskTop");string ordinaryDir=Storage.SelectDirectory(ordinaryBase,null,false,false);pass(!Storage.IsStandalone(ordinaryDir) && ordinaryDir==Path.Combine(baseDir,"ETC","Settings","DeskTop") && Storage.LocalSettingsPath(ordinaryDir).EndsWith("DeskTop.local.json"),"canonical no-argument startup retains AppData/shared contract");

@@ -183,9 +183,9 @@ namespace TorvaRix.DeskTop
                       Engine.BlockReason(p => p == @"C:\$DsVolumeData\DsShot.bin") != null &&
                       Engine.BlockReason(p => p == @"C:\Windows\TorvaRix.dat") == null, "both runtime gates respected; obsolete marker ignored", passed);
 
-                // The settings folder is a sibling of the DeskTop folder: Z:\ETC\DeskTop becomes
-                // Z:\ETC\Settings\DeskTop.
-                Check(Storage.DefaultSettingsDirectory(@"Z:\ETC\DeskTop") == @"Z:\ETC\Settings\DeskTop", "ETC path independent of G drive", passed);
+                // The settings folder is a sibling of the DeskTop folder: <r>\Z\ETC\DeskTop becomes
+                // <r>\Z\ETC\Settings\DeskTop.
+                Check(Storage.DefaultSettingsDirectory(Path.Combine(r, "Z", "ETC", "DeskTop")) == Path.Combine(r, "Z", "ETC", "Settings", "DeskTop"), "ETC path independent of G drive", passed);
                 // BaseDirectory ends with a separator and GetDirectoryName does not, so both are
                 // trimmed. The comparison ignores case because Windows paths do.
                 Check(Path.GetDirectoryName(Program.LogFilePath).TrimEnd(Path.DirectorySeparatorChar).Equals(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase),
