@@ -116,7 +116,8 @@ internal static class ServerSaveTests {
             try { await session.SaveAsync("unused", new List<Dictionary<string, object>> { cycle }, null, null); }
             catch (InvalidOperationException) { blocked = true; }
             catch (ArgumentException) { blocked = true; }
-            // Mono reports the circular reference as TargetInvocationException around it.
+            // Mono reports the circular reference as TargetInvocationException around an
+            // InvalidOperationException.
             catch (System.Reflection.TargetInvocationException ex) when (ex.GetBaseException() is InvalidOperationException) { blocked = true; }
             Check(blocked && serializationCalls == 0 && session.PendingRequestId == null, "serialization failure before send never creates unresolved request");
         }

@@ -338,7 +338,7 @@ namespace TorvaRix.DeskTop
                 return new SaveReply{Status="unknown",Message="저장 결과 미확인: "+exception.Message,RequestId=PendingRequestId,Details="원 요청번호를 보존했습니다. 새 apply 없이 상태를 조회하세요."};
             }
         }
-        private static string Value(Dictionary<string,object> value,string name)
+        internal static string Value(Dictionary<string,object> value,string name)
         {
             object output;return value.TryGetValue(name,out output)?Convert.ToString(output):"";
         }

@@ -63,7 +63,7 @@ namespace TorvaRix.DeskTop
             var list = Servers(servers);
             var parts = new List<string>();
             if (list.Count > 0) parts.Add("서버 " + list.Count(Saved) + "/" + list.Count + "대 저장");
-            foreach (var server in list.Where(s => !Saved(s))) parts.Add(Convert.ToString(server.ContainsKey("server") ? server["server"] : "") + " 미저장: " + Convert.ToString(server.ContainsKey("message") ? server["message"] : ""));
+            foreach (var server in list.Where(s => !Saved(s))) parts.Add(ServerSettings.Value(server, "server") + " 미저장: " + ServerSettings.Value(server, "message"));
             parts.Add(message);
             return string.Join(" · ", parts);
         }

@@ -80,7 +80,7 @@ namespace TorvaRix.DeskTop
         public List<MonitorInfo> Monitors()
         {
             var result = new List<MonitorInfo>();
-            for (uint i = 0; i < shell.GetMonitorDevicePathCount(); i++)
+            for (uint i = 0, count = shell.GetMonitorDevicePathCount(); i < count; i++)
             {
                 string id = shell.GetMonitorDevicePathAt(i); Rect r = shell.GetMonitorRECT(id);
                 if (r.Right > r.Left && r.Bottom > r.Top) result.Add(new MonitorInfo { Id = id, Bounds = Rectangle.FromLTRB(r.Left, r.Top, r.Right, r.Bottom), Primary = r.Left == 0 && r.Top == 0 });

@@ -53,7 +53,7 @@ namespace ETCLauncher
             string staged = Staged((Dictionary<string, object>)image["file"]); long length = Length(staged);
             if (image["data"] != null)
             {
-                if (Convert.ToInt64(image["offset"]) != length) return new Dictionary<string, object> { { "status", "offset-mismatch" }, { "message", "전송 위치가 보관된 길이 " + length + "와 다릅니다." } };
+                if (Convert.ToInt64(image["offset"]) != length) return new Dictionary<string, object> { { "status", "offset-mismatch" }, { "message", "전송 위치가 맞지 않습니다. 보관된 길이: " + length } };
                 byte[] data = Convert.FromBase64String((string)image["data"]);
                 Directory.CreateDirectory(Path.GetDirectoryName(staged));
                 using (var stream = new FileStream(staged, FileMode.Append, FileAccess.Write)) stream.Write(data, 0, data.Length);
@@ -95,9 +95,9 @@ namespace ETCLauncher
                 foreach (string file in Directory.GetFiles(images, "*", SearchOption.AllDirectories))
                     if (!named.Contains(file.Substring(Server.Length + 1).Replace('\\', '/'))) { File.Delete(file); removed++; }
             }
-            if (written == 0 && removed == 0) return Keep(id, new Dictionary<string, object> { { "status", "nochange" }, { "requestId", id }, { "message", "변경된 파일 없음" } });
+            if (written == 0 && removed == 0) return Keep(id, new Dictionary<string, object> { { "status", "nochange" }, { "requestId", id }, { "message", "변경된 파일 없음." } });
             var server = new Dictionary<string, object> { { "server", "매장 서버 (stand-in)" }, { "success", true }, { "message", "파일 " + written + "개 저장 · 이미지 " + removed + "개 삭제" }, { "connectedAddress", Server } };
-            return Keep(id, new Dictionary<string, object> { { "status", "saved" }, { "requestId", id }, { "message", "매장 서버 1대 저장 완료" }, { "servers", new[] { server } } });
+            return Keep(id, new Dictionary<string, object> { { "status", "saved" }, { "requestId", id }, { "message", "매장 서버 1대 저장 완료." }, { "servers", new[] { server } } });
         }
         private static string Kept(string id) { return Path.Combine(Server, ".requests", id + ".json"); }
         private static Dictionary<string, object> Keep(string id, Dictionary<string, object> reply)
