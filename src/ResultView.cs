@@ -3,8 +3,8 @@ using System.Windows.Forms;
 namespace TorvaRix.DeskTop
 {
     /// <summary>
-    /// The result box: Publish shows "state · message" and keeps the details for ToggleDetails.
-    /// Text set directly has no details, so the toggle leaves it as it is.
+    /// The result box: Publish shows "state · message", or the details while the toggle says details.
+    /// The toggle flips on every call, as the form's result row does; text set directly stays as it is.
     /// </summary>
     sealed class ResultView : TextBox
     {
@@ -14,12 +14,12 @@ namespace TorvaRix.DeskTop
         public void Publish(string state, string message, string details)
         {
             summary = state + " · " + message; this.details = details;
-            base.Text = summary; published = true; showingDetails = false;
+            base.Text = showingDetails ? details : summary; published = true;
         }
         public void ToggleDetails()
         {
-            if (!published) return;
-            showingDetails = !showingDetails; base.Text = showingDetails ? details : summary;
+            showingDetails = !showingDetails;
+            if (published) base.Text = showingDetails ? details : summary;
         }
     }
 }

@@ -17,6 +17,11 @@ namespace TorvaRix.DeskTop {
    string record=UserDisplay.Record(DateTimeOffset.Now,"완료","적용했습니다","첫 줄"+Environment.NewLine+"둘째 줄");
    string[] lines=record.Split(new[]{Environment.NewLine},StringSplitOptions.None);
    pass(lines[0].Contains("완료 · 적용했습니다")&&lines[0].StartsWith(UserDisplay.Technical(DateTimeOffset.Now).Substring(0,10))&&record.EndsWith("첫 줄"+Environment.NewLine+"둘째 줄"),"record keeps multi-line details below its first line");
+   using(var view=new ResultView()){
+    view.Publish("완료","A","A 자세히");view.ToggleDetails();view.Publish("완료","B","B 자세히");string large=view.Text;view.ToggleDetails();string small=view.Text;
+    view.Text="직접";view.ToggleDetails();
+    pass(large=="B 자세히"&&small=="완료 · B"&&view.Text=="직접","result box follows the details toggle across publishes and leaves direct text alone");
+   }
    File.WriteAllText(Path.Combine(output,"user-display-PASS.txt"),string.Join(Environment.NewLine,checks));
   }
  }

@@ -7,7 +7,7 @@ work=$(mktemp -d)
 passed=0 failed=0
 x() { xvfb-run -a -s "-screen 0 1920x1080x24" "$@"; }
 check() { if "${@:2}"; then passed=$((passed+1)); printf '\nPASS %s\n' "$1"; else failed=$((failed+1)); printf '\nFAIL %s\n' "$1"; fi; }
-self_test() { mono out/ETC/DeskTop/DeskTop.exe --self-test "$work/self-test"; local rc=$?; cat "$work/self-test/test-results.txt"; return $rc; }
+self_test() { x mono out/ETC/DeskTop/DeskTop.exe --self-test "$work/self-test"; local rc=$?; cat "$work/self-test/test-results.txt"; return $rc; }
 gui_smoke() { x mono out/ETC/DeskTop/DeskTop.exe --gui-smoke "$work/gui"; cat "$work/gui/gui-result.txt"; sed '1s/^\xEF\xBB\xBF//' "$work/gui/gui-result.txt" | head -1 | grep -q '^PASS'; }
 # One 1920x1080 PNG (made by the smoke run) in the copy's standalone image folder.
 copy() { cp -r out/ETC/DeskTop "$work/DeskTop" && mkdir -p "$work/DeskTop/Assets/Images/1920x1080" && cp "$work/gui/Product/Assets/Images/1920x1080/샘플-1.png" "$work/DeskTop/Assets/Images/1920x1080/"; }
