@@ -54,7 +54,7 @@ namespace TorvaRix.DeskTop
         {
             bool standalone = Storage.IsStandalone(directory);
             // The local file is read when running standalone or when it exists; otherwise the
-            // shared DeskTop.json in the program directory is used.
+            // shared DeskTop.json in the settings directory is used.
             string read = standalone || File.Exists(Storage.LocalSettingsPath(directory)) ? Storage.LocalSettingsPath(directory) : Path.Combine(directory, "DeskTop.json");
             context.Text = "현재 자리 편집 · " + (dirty ? "미저장" : "변경 없음") + " · " + (standalone ? "독립 실행 · 제품 폴더" : server.SessionReady ? "ETC 편집 응답 확인 · 서버 결과 별도" : ServerSettings.Available(directory) ? "ETC 서버 미확인" : "기존 설정 경로 · ETCLauncher 없음") + Environment.NewLine +
                 "설정 출처: " + (File.Exists(read) ? standalone ? "독립 파일 · DeskTop.standalone.json" : read == Storage.LocalSettingsPath(directory) ? "현재 자리 파일 · DeskTop.local.json" : "기준 파일 · DeskTop.json" : "기본값 (저장된 설정 없음)") + (standalone ? " · 저장: 제품 폴더" + Environment.NewLine + "이전 AppData·기준 설정은 보존됩니다. 아래 이전 위치를 확인하세요 (자동 읽기·이전 없음)."
@@ -499,7 +499,7 @@ namespace TorvaRix.DeskTop
             Protect(() => {
                 files.Items.Clear();
                 string folder = Path.Combine(Storage.ThemeImagesRoot(cfg, directory), SelectedGroup());
-                // Excluded entries may be relative to the program directory. Both sides are made
+                // Excluded entries may be relative to the settings directory. Both sides are made
                 // full paths and compared without case, so the same file matches however it was
                 // stored.
                 var excluded = new HashSet<string>(cfg.ExcludedImages.Select(p => Path.GetFullPath(Path.IsPathRooted(p) ? p : Path.Combine(directory, p))), StringComparer.OrdinalIgnoreCase);
@@ -613,7 +613,7 @@ namespace TorvaRix.DeskTop
                         using (Program.InstanceLease lease = Program.TryLock("Apply"))
                         {
                             if (lease == null) throw new IOException("다른 바탕화면 적용 작업이 진행 중입니다.");
-                            // The engine gets the local directory alongside the program directory;
+                            // The engine gets the local directory alongside the settings directory;
                             // a dry run changes no wallpaper.
                             using (var wallpaper = new WindowsWallpaper()) completion.SetResult(new Engine(null).Run(cfg, directory, Storage.LocalDirectory(directory), wallpaper, dry));
                         }
