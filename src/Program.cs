@@ -15,39 +15,39 @@ namespace TorvaRix.DeskTop {
     [STAThread] static int Main(string[] args){
       // Exit codes are 0 for success, diagnose or a closed settings window, 1 for an exception, 2
       // for blocked or nothing applied, and 3 when another instance holds the role lock.
-      string managed=null,report=null;bool settings=false,diagnose=false;bool standalone=false;bool managedRequested=false;string testLog=null;string guiSmoke=null;
+      string settingsDirectory=null,report=null;bool settings=false,diagnose=false;bool standalone=false;bool managedRequested=false;string testLog=null;string guiSmoke=null;
       try{
         for(int i=0;i<args.Length;i++){
           // A value option as the last argument throws at args[++i] and ends with exit code 1.
-          switch(args[i]){ case "--settings":settings=true;break;case "--standalone":standalone=true;break;case "--managed":managedRequested=true;break;case "--diagnose":diagnose=true;break;case "--settings-dir":managed=Path.GetFullPath(args[++i]);break;case "--report":report=Path.GetFullPath(args[++i]);break;case "--self-test":testLog=Path.GetFullPath(args[++i]);break;case "--gui-smoke":guiSmoke=Path.GetFullPath(args[++i]);settings=true;break;default:throw new ArgumentException("지원하지 않는 옵션: "+args[i]); }
+          switch(args[i]){ case "--settings":settings=true;break;case "--standalone":standalone=true;break;case "--managed":managedRequested=true;break;case "--diagnose":diagnose=true;break;case "--settings-dir":settingsDirectory=Path.GetFullPath(args[++i]);break;case "--report":report=Path.GetFullPath(args[++i]);break;case "--self-test":testLog=Path.GetFullPath(args[++i]);break;case "--gui-smoke":guiSmoke=Path.GetFullPath(args[++i]);settings=true;break;default:throw new ArgumentException("지원하지 않는 옵션: "+args[i]); }
         }
         // Self-test exits before directory selection, the session check and locking.
         if(testLog!=null){Tests.Run(testLog);return 0;}
-        managed=Storage.SelectDirectory(AppDomain.CurrentDomain.BaseDirectory,managed,standalone,managedRequested);
+        settingsDirectory=Storage.SelectDirectory(AppDomain.CurrentDomain.BaseDirectory,settingsDirectory,standalone,managedRequested);
         // This rebinds to a standalone directory under guiSmoke\Product, so smoke runs use their
         // own settings.
-        if(guiSmoke!=null){Directory.CreateDirectory(guiSmoke);managed=Storage.SelectDirectory(Path.Combine(guiSmoke,"Product"),null,true,false);}
+        if(guiSmoke!=null){Directory.CreateDirectory(guiSmoke);settingsDirectory=Storage.SelectDirectory(Path.Combine(guiSmoke,"Product"),null,true,false);}
         // SYSTEM 같은 서비스 세션에서는 바탕화면을 바꾸지 않습니다. Session 0 means that only on
         // Windows; other platforms report 0 for every process.
         if(Environment.OSVersion.Platform==PlatformID.Win32NT&&Process.GetCurrentProcess().SessionId==0) throw new InvalidOperationException("로그인 사용자 세션에서 실행하세요. SYSTEM 서비스에서는 바탕화면을 변경하지 않습니다.");
         // Each role has its own lock, so the settings window and an apply run can coexist, but two
         // of the same role cannot.
-        using(InstanceLease single=TryLock(settings?"Settings":"Apply")){
-        if(single==null){
+        using(InstanceLease lease=TryLock(settings?"Settings":"Apply")){
+        if(lease==null){
           // 중복 실행 시 조작 창을 앞으로 가져오고 대화 상자를 띄우지 않습니다.
           if(settings)FocusSettings();return 3;
         }
         if(settings){
           Application.EnableVisualStyles();
           Application.SetCompatibleTextRenderingDefault(false);
-          Application.Run(new SettingsForm(managed,guiSmoke));
+          Application.Run(new SettingsForm(settingsDirectory,guiSmoke));
           return 0;
         }
         // 제한 조건을 가장 먼저 확인합니다.
         string block=Engine.BlockReason(File.Exists);
-        if(block!=null){WriteReport(report,UserDisplay.Record(DateTimeOffset.UtcNow,"거절","제한 조건이 감지되어 바탕화면을 적용하지 않았습니다. 실행 조건을 확인하세요.",block));Log(managed,block,"거절","제한 조건이 감지되어 바탕화면을 적용하지 않았습니다.");return 2;}
+        if(block!=null){WriteReport(report,UserDisplay.Record(DateTimeOffset.UtcNow,"거절","제한 조건이 감지되어 바탕화면을 적용하지 않았습니다. 실행 조건을 확인하세요.",block));Log(settingsDirectory,block,"거절","제한 조건이 감지되어 바탕화면을 적용하지 않았습니다.");return 2;}
         using(WindowsWallpaper driver=new WindowsWallpaper()){
-          Engine engine=new Engine(null);RunResult result=engine.Run(Storage.LoadSettings(managed),managed,Storage.LocalDirectory(managed),driver,diagnose);
+          Engine engine=new Engine(null);RunResult result=engine.Run(Storage.LoadSettings(settingsDirectory),settingsDirectory,Storage.LocalDirectory(settingsDirectory),driver,diagnose);
           string text="DeskTop "+DisplayVersion+Environment.NewLine+result;
           // Kept screens downgrade the state to partial, and no applied screen gives a pending
           // state.
@@ -55,14 +55,14 @@ namespace TorvaRix.DeskTop {
           string message=diagnose?"이미지와 해상도 진단을 마쳤습니다. 실제 바탕화면은 변경하지 않았습니다.":"바탕화면 적용 "+result.Applied+"대, 유지 "+result.Kept+"대. "+(result.Applied==0?"적용을 확인하지 못했습니다. 이미지와 실행 조건을 확인하세요.":"유지된 화면은 적용 완료로 간주하지 않습니다.");
           WriteReport(report,UserDisplay.Record(DateTimeOffset.UtcNow,state,message,text));
           // Diagnose writes only the report, never the log.
-          if(!diagnose)Log(managed,text,state,message);return result.Applied>0||diagnose?0:2;
+          if(!diagnose)Log(settingsDirectory,text,state,message);return result.Applied>0||diagnose?0:2;
         }
         }
       }catch(Exception ex){
         string failure="DeskTop "+DisplayVersion+" · "+ex;
         string userMessage="바탕화면 작업을 진행하지 못했습니다. 로그의 자세히보기에서 이유와 설정을 확인하세요.";
         // Reporting errors are swallowed so the original failure still returns 1.
-        try{WriteReport(report,UserDisplay.Record(DateTimeOffset.UtcNow,"실패",userMessage,failure)); Log(managed,failure,"실패",userMessage);}catch{}
+        try{WriteReport(report,UserDisplay.Record(DateTimeOffset.UtcNow,"실패",userMessage,failure)); Log(settingsDirectory,failure,"실패",userMessage);}catch{}
         // The message box appears only in settings mode, so unattended apply runs never block.
         if(settings)MessageBox.Show(userMessage,"DeskTop",MessageBoxButtons.OK,MessageBoxIcon.Error);return 1;
       }

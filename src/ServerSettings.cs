@@ -59,7 +59,7 @@ namespace TorvaRix.DeskTop
         internal static List<Dictionary<string,object>> Draft(Settings settings,string directory)
         {
             var root=Storage.ImagesRoot(settings,directory);
-            var sent=new HashSet<string>(settings.ExcludedImages.Select(p=>Path.GetFullPath(Path.IsPathRooted(p)?p:Path.Combine(directory,p))),StringComparer.OrdinalIgnoreCase);
+            var excluded=new HashSet<string>(settings.ExcludedImages.Select(p=>Path.GetFullPath(Path.IsPathRooted(p)?p:Path.Combine(directory,p))),StringComparer.OrdinalIgnoreCase);
             var slim=Storage.Clone(settings);slim.ImageRoot="Images";slim.ExcludedImages=new List<string>();slim.Validate();
             var result=new List<Dictionary<string,object>>();
             long total=0;
@@ -81,7 +81,7 @@ namespace TorvaRix.DeskTop
                     if((File.GetAttributes(file)&FileAttributes.ReparsePoint)!=0)throw new IOException("연결된 이미지 파일은 서버에 보낼 수 없습니다.");
                     // Excluded images are not sent but are listed in the sent settings, relative
                     // to the "Images" root that slim now uses.
-                    if(sent.Contains(Path.GetFullPath(file))){slim.ExcludedImages.Add("Images/"+group+"/"+Path.GetFileName(file));continue;}
+                    if(excluded.Contains(Path.GetFullPath(file))){slim.ExcludedImages.Add("Images/"+group+"/"+Path.GetFileName(file));continue;}
                     if(new FileInfo(file).Length>64*1024*1024L)throw new IOException("이미지 한 장은 64MB 이하로 준비하세요.");
                     Images.Validate(file,false);
                     if(result.Count>=9999)throw new IOException("한 설정 모음은 이미지 9,999장 이하로 구성하세요.");

@@ -64,7 +64,7 @@ namespace TorvaRix.DeskTop
 
         static ComboBox Combo() { return new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Dock = DockStyle.Fill }; }
         static Button Button(string text, Action click, bool accent = false) { return SettingsUi.Action(text, click, accent); }
-        static void RoboticTabs(TabControl tabs, int width = 170) { SettingsUi.Tabs(tabs); }
+        static void StyleTabs(TabControl tabs) { SettingsUi.Tabs(tabs); }
         /// <summary>
         /// ToString supplies the display label, while Key is the group folder name.
         /// </summary>
@@ -102,7 +102,7 @@ namespace TorvaRix.DeskTop
             var display = new TabPage("02  표시 · 적용") { BackColor = SettingsUi.Body, Padding = new Padding(16) };
             var save = new TabPage("03  저장 · 서버") { BackColor = SettingsUi.Body, Padding = new Padding(16) };
             tabs.TabPages.AddRange(new[] { images, display, save });
-            RoboticTabs(tabs);
+            StyleTabs(tabs);
             layout.Controls.Add(tabs, 0, 2);
 
             var imagePanel = new TableLayoutPanel { Dock = DockStyle.Fill, RowCount = 4, ColumnCount = 1 };
@@ -560,11 +560,11 @@ namespace TorvaRix.DeskTop
                     string folder = dialog.SelectedPath;
                     // The folder copy runs on the thread pool; cfg is captured as it is when the
                     // copy starts.
-                    var plan = await System.Threading.Tasks.Task.Run(() => ImageImport.CopyFolder(cfg, directory, folder));
-                    RefreshGroups(plan.LastGroup);
+                    var result = await System.Threading.Tasks.Task.Run(() => ImageImport.CopyFolder(cfg, directory, folder));
+                    RefreshGroups(result.LastGroup);
                     // At most 20 error lines are shown.
-                    status.Text = "현재 테마에 폴더 이미지 " + plan.Imported + "장 자동 분류 · 이미 저장된 원본 " + plan.Skipped + "장 건너뜀 · 실패 " + plan.Errors.Count + "건 · 원본 유지" + Environment.NewLine + Root +
-                        Environment.NewLine + "서버에도 저장하려면 ‘매장 서버 저장’을 누르세요." + Environment.NewLine + string.Join(Environment.NewLine, plan.Errors.Take(20));
+                    status.Text = "현재 테마에 폴더 이미지 " + result.Imported + "장 자동 분류 · 이미 저장된 원본 " + result.Skipped + "장 건너뜀 · 실패 " + result.Errors.Count + "건 · 원본 유지" + Environment.NewLine + Root +
+                        Environment.NewLine + "서버에도 저장하려면 ‘매장 서버 저장’을 누르세요." + Environment.NewLine + string.Join(Environment.NewLine, result.Errors.Take(20));
                 } catch (Exception ex) { status.Text = ex.Message; }
                 finally { busy = false; foreach (Control c in Controls) c.Enabled = true; }
             }
@@ -646,7 +646,7 @@ namespace TorvaRix.DeskTop
                     if (SelectedGroup()!="1920x1080") throw new Exception("주 모니터 해상도 자동 선택 검증 실패" + ": " + SelectedGroup());
                     // The reload checks that the new selection mode was saved and that the
                     // fallback value did not change.
-                    string f2 = cfg.Fallback; mode.SelectedIndex = 1; Save(); if (Storage.LoadSettings(directory).Selection != "Sequential" || Storage.LoadSettings(directory).Fallback != f2) throw new Exception("GUI 설정 저장 검증 실패");
+                    string fallbackBefore = cfg.Fallback; mode.SelectedIndex = 1; Save(); if (Storage.LoadSettings(directory).Selection != "Sequential" || Storage.LoadSettings(directory).Fallback != fallbackBefore) throw new Exception("GUI 설정 저장 검증 실패");
                     // After the save the label must show "no change", since saving clears the
                     // unsaved mark.
                     if (!context.Text.Contains("설정 출처:") || !context.Text.Contains("변경 없음") || context.Text.Contains("ETCLauncher 연결")) throw new Exception("GUI 상태 표시 검증 실패");
