@@ -88,7 +88,7 @@ namespace TorvaRix.DeskTop
                             string cache = Cache(source, Path.Combine(localDirectory, "Cache"), expected);
                             wallpaper.Apply(monitor.Id, cache, cfg.Position); state.Monitors[key] = new LastChoice { Source = source, Cache = cache }; result.Applied++;
                             // Verification details are reported only for WindowsWallpaper.
-                            result.Messages.Add(monitor + " → 원본 " + source + " · 적용 캐시 " + cache + ((wallpaper as WindowsWallpaper) == null ? "" : " · Windows 안정 확인 8초 · 적용 " + ((WindowsWallpaper)wallpaper).LastVerificationAttempts + "회"));
+                            result.Messages.Add(monitor + " → 원본 " + source + " · 적용 캐시 " + cache + (wallpaper is WindowsWallpaper windows ? " · Windows 안정 확인 8초 · 적용 " + windows.LastVerificationAttempts + "회" : ""));
                             applied = true; break;
                         }
                         catch (WallpaperServiceUnavailableException ex) { result.Messages.Add(monitor + " · " + ex.Message + " 같은 이미지로만 재시도했으며 다른 이미지는 열지 않았습니다."); unavailable = true; break; }

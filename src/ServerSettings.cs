@@ -62,9 +62,7 @@ namespace TorvaRix.DeskTop
             var excluded=new HashSet<string>(settings.ExcludedImages.Select(p=>Path.GetFullPath(Path.IsPathRooted(p)?p:Path.Combine(directory,p))),StringComparer.OrdinalIgnoreCase);
             var slim=Storage.Clone(settings);slim.ImageRoot="Images";slim.ExcludedImages=new List<string>();slim.Validate();
             var result=new List<Dictionary<string,object>>();
-            long total=0;
             Action<string,byte[]> add=(path,bytes)=>{
-                total+=bytes.Length;
                 // Images stop at 9,999 (checked in the loop), so this check only trips if the
                 // settings file would be entry 10,001.
                 if(result.Count>=10000)throw new IOException("한 설정 모음은 이미지 9,999장 이하로 구성하세요.");

@@ -288,7 +288,7 @@ namespace TorvaRix.DeskTop
             // the same request first so the store servers never get two overlapping syncs.
             if (server.PendingRequestId != null)
             {
-                status.Text = "기존 요청을 먼저 조회하세요. 새 apply를 보내지 않았습니다." + Environment.NewLine + "요청번호" + ": " + server.PendingRequestId;
+                status.Text = "기존 요청을 먼저 조회하세요. 새 apply를 보내지 않았습니다." + Environment.NewLine + "요청번호: " + server.PendingRequestId;
                 return;
             }
             if (MessageBox.Show(this, "현재 옵션과 화면에 남은 사용 이미지를 매장 공용 설정으로 저장할까요?\n서버 비밀번호 인증 후 모든 등록 서버를 같은 이미지 목록으로 동기화합니다.\n화면에서 제외했거나 서버에만 남은 이미지는 서버에서 삭제됩니다. 로컬 원본은 삭제하지 않습니다.\n전체 16MB 제한 없음 · 이미지별 분할 전송 / 중단 시 이어받기.", "DeskTop 서버 미러 동기화", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) != DialogResult.Yes) return;
@@ -302,14 +302,13 @@ namespace TorvaRix.DeskTop
                 busy = true;
                 SetSaveInputs(this, false);
                 ShowSavePercent(null);
-                status.Publish("요청", "서버로 보낼 이미지와 설정을 준비합니다. 서버 저장은 아직 확인되지 않았습니다.", "준비 요청 시각" + ": " + UserDisplay.Technical(DateTimeOffset.UtcNow));
+                status.Publish("요청", "서버로 보낼 이미지와 설정을 준비합니다. 서버 저장은 아직 확인되지 않았습니다.", "준비 요청 시각: " + UserDisplay.Technical(DateTimeOffset.UtcNow));
                 var plan = await System.Threading.Tasks.Task.Run(() => ServerSettings.Draft(draft, directory));
-                status.Publish("확인대기", "서버 관리 인증과 저장 응답을 확인 중입니다. PC 적용은 별도입니다.", "서버 연결 시도 시각" + ": " + UserDisplay.Technical(DateTimeOffset.UtcNow));
+                status.Publish("확인대기", "서버 관리 인증과 저장 응답을 확인 중입니다. PC 적용은 별도입니다.", "서버 연결 시도 시각: " + UserDisplay.Technical(DateTimeOffset.UtcNow));
                 // The progress callbacks replace the status text and update the bar; a null
                 // percent shows the marquee.
-                var response = await server.SaveAsync(directory, plan, observed => status.Text = observed, percent => ShowSavePercent(percent));
-                observedResult = response;
-                ShowSaveReply(response);
+                observedResult = await server.SaveAsync(directory, plan, observed => status.Text = observed, percent => ShowSavePercent(percent));
+                ShowSaveReply(observedResult);
             } catch (Exception ex) {
                 // If the server already reported the save, a later exception comes from handling
                 // the reply. The draft is then not marked unsaved again and no failure is shown.
@@ -321,7 +320,7 @@ namespace TorvaRix.DeskTop
                 // A runtime or transfer failure keeps the draft unsaved.
                 dirty = true; /* 런타임 또는 전송 실패는 초안을 버리지 않습니다. */
                 saveProgress.Style = ProgressBarStyle.Continuous; saveProgress.Value = 0;
-                status.Publish(server.PendingRequestId == null ? "실패" : "확인대기", server.PendingRequestId == null ? "서버 저장 준비 또는 연결을 진행하지 못했습니다. 자세히보기의 이유와 원본·연결을 확인하세요." : "서버 저장 결과를 확인하지 못했습니다. 초안을 유지하고 같은 요청 상태를 조회하세요.", ex.ToString() + Environment.NewLine + ("요청번호" + ": " + server.PendingRequestId));
+                status.Publish(server.PendingRequestId == null ? "실패" : "확인대기", server.PendingRequestId == null ? "서버 저장 준비 또는 연결을 진행하지 못했습니다. 자세히보기의 이유와 원본·연결을 확인하세요." : "서버 저장 결과를 확인하지 못했습니다. 초안을 유지하고 같은 요청 상태를 조회하세요.", ex + Environment.NewLine + "요청번호: " + server.PendingRequestId);
             } finally { busy = false; SetSaveInputs(this, true); season.Enabled = cfg.Theme == "Season"; saveProgress.Visible = false; UpdateSaveButtons(); UpdateContext(); }
         }
         /// <summary>
@@ -332,8 +331,8 @@ namespace TorvaRix.DeskTop
         async void QuerySave()
         {
             if (busy) return; busy = true; SetSaveInputs(this, false);
-            try { status.Publish("요청", "기존 서버 저장 요청의 상태를 조회합니다. 새 저장은 보내지 않습니다.", "조회 요청 시각" + ": " + UserDisplay.Technical(DateTimeOffset.UtcNow)); ShowSaveReply(await server.QueryAsync(directory), true); }
-            catch (Exception ex) { status.Publish("확인대기", "기존 저장 요청의 조회 결과를 확인하지 못했습니다. 연결 상태와 자세히보기를 확인하세요. 새 저장은 보내지 않았습니다.", ex + Environment.NewLine + ("요청번호" + ": " + server.PendingRequestId)); }
+            try { status.Publish("요청", "기존 서버 저장 요청의 상태를 조회합니다. 새 저장은 보내지 않습니다.", "조회 요청 시각: " + UserDisplay.Technical(DateTimeOffset.UtcNow)); ShowSaveReply(await server.QueryAsync(directory), true); }
+            catch (Exception ex) { status.Publish("확인대기", "기존 저장 요청의 조회 결과를 확인하지 못했습니다. 연결 상태와 자세히보기를 확인하세요. 새 저장은 보내지 않았습니다.", ex + Environment.NewLine + "요청번호: " + server.PendingRequestId); }
             finally { busy = false; SetSaveInputs(this, true); season.Enabled = cfg.Theme == "Season"; UpdateSaveButtons(); UpdateContext(); }
         }
         void ShowSaveReply(ServerSettings.SaveReply result, bool queried = false)
@@ -534,7 +533,7 @@ namespace TorvaRix.DeskTop
         {
             using (var dialog = new OpenFileDialog { Title = "가져올 원본 이미지 선택 · 지정한 저장 폴더로 복사", Filter = "바탕화면 이미지|*.jpg;*.jpeg;*.png;*.bmp", Multiselect = true })
             if (dialog.ShowDialog(this) == DialogResult.OK) Protect(() => {
-                int copied = 0, skipped = 0; string lastGroup = null; var errors = new System.Collections.Generic.List<string>();
+                int copied = 0, skipped = 0; string lastGroup = null; var errors = new List<string>();
                 // Tells the copy whether the Default group is selected at import time.
                 bool defaultTarget = SelectedGroup() == "Default";
                 // Each file is copied in its own try, so one failure is recorded and the rest
@@ -622,7 +621,7 @@ namespace TorvaRix.DeskTop
                 }) { IsBackground = true };
                 worker.SetApartmentState(ApartmentState.STA);
                 worker.Start();
-                status.Publish(dry ? "장치확인" : "요청", dry ? "이미지와 모니터 해상도를 확인합니다. 바탕화면은 변경하지 않습니다." : "현재 PC의 바탕화면 적용을 요청했습니다. 결과는 아직 확인 중입니다.", "실행 요청 시각" + ": " + UserDisplay.Technical(DateTimeOffset.UtcNow));
+                status.Publish(dry ? "장치확인" : "요청", dry ? "이미지와 모니터 해상도를 확인합니다. 바탕화면은 변경하지 않습니다." : "현재 PC의 바탕화면 적용을 요청했습니다. 결과는 아직 확인 중입니다.", "실행 요청 시각: " + UserDisplay.Technical(DateTimeOffset.UtcNow));
                 var result = await completion.Task;
                 // With one or more screens applied and some kept, the run is partial. With none
                 // applied, it is shown as awaiting confirmation, not as done. A dry run is always
@@ -643,7 +642,7 @@ namespace TorvaRix.DeskTop
                     string folder = Path.Combine(Root, "1920x1080"); Directory.CreateDirectory(folder);
                     for (int i = 1; i <= 4; i++) using (var bitmap = new Bitmap(1920, 1080)) { using (var g = Graphics.FromImage(bitmap)) { g.Clear(i % 2 == 0 ? SettingsUi.Blue : SettingsUi.Navy); using (var v = new SolidBrush(SettingsUi.Cyan)) g.FillRectangle(v, 0, 880, 1920, 8); using (var f = new Font("맑은 고딕", 64, FontStyle.Bold)) g.DrawString("GUI SAMPLE " + i, f, Brushes.White, 120, 420); } bitmap.Save(Path.Combine(folder, "샘플-" + i + ".png")); }
                     RefreshGroups("1920x1080"); if (files.SelectionMode != SelectionMode.MultiExtended) throw new Exception("이미지 복수 선택 검증 실패");
-                    if (SelectedGroup()!="1920x1080") throw new Exception("주 모니터 해상도 자동 선택 검증 실패" + ": " + SelectedGroup());
+                    if (SelectedGroup()!="1920x1080") throw new Exception("주 모니터 해상도 자동 선택 검증 실패: " + SelectedGroup());
                     // The reload checks that the new selection mode was saved and that the
                     // fallback value did not change.
                     string fallbackBefore = cfg.Fallback; mode.SelectedIndex = 1; Save(); if (Storage.LoadSettings(directory).Selection != "Sequential" || Storage.LoadSettings(directory).Fallback != fallbackBefore) throw new Exception("GUI 설정 저장 검증 실패");
@@ -655,7 +654,7 @@ namespace TorvaRix.DeskTop
                     ShowSavePercent(42); status.Text = "GUI 검사: 전송 진행률 표시 샘플 (실제 서버 전송 없음)";
                     using (var bitmap=new Bitmap(Width,Height)){DrawToBitmap(bitmap,new Rectangle(Point.Empty,Size));bitmap.Save(Path.Combine(smoke,"DeskTop-settings-minimum.png"));}var tabs=Controls[0].Controls.OfType<TabControl>().Single();for(int i=0;i<tabs.TabCount;i++){tabs.SelectedIndex=i;PerformLayout();Application.DoEvents();using(var bitmap=new Bitmap(Width,Height)){DrawToBitmap(bitmap,new Rectangle(Point.Empty,Size));bitmap.Save(Path.Combine(smoke,"DeskTop-tab-"+i+"-minimum.png"));}}saveProgress.Visible = false; status.Text = "GUI 검사: 현재 자리 저장·재읽기 완료 · 실제 바탕화면 변경 없음";
                     SettingsUi.CaptureScaledTabs(this, smoke, "DeskTop");
-                    Program.WriteReport(Path.Combine(smoke, "gui-result.txt"), "PASS · GUI 생성/설정 선택/저장/재읽기\n" + "제목" + ": " + Text + "\n" + "모니터" + ": " + monitors.Text + "\n" + "실제 바탕화면 변경 없음");
+                    Program.WriteReport(Path.Combine(smoke, "gui-result.txt"), "PASS · GUI 생성/설정 선택/저장/재읽기\n제목: " + Text + "\n모니터: " + monitors.Text + "\n실제 바탕화면 변경 없음");
                 } catch (Exception ex) { Program.WriteReport(Path.Combine(smoke, "gui-result.txt"), "FAIL " + ex); } finally { dirty = false; timer.Dispose(); Close(); }
             };
             timer.Start();

@@ -49,7 +49,7 @@ namespace TorvaRix.DeskTop {
   /// Walks the tree depth-first, parent before children, lazily. The starting control itself is not
   /// yielded.
   /// </summary>
-  static System.Collections.Generic.IEnumerable<Control> Descendants(Control parent){
+  static IEnumerable<Control> Descendants(Control parent){
    foreach(Control child in parent.Controls){yield return child;foreach(Control descendant in Descendants(child))yield return descendant;}
   }
   internal static void CaptureScaledTabs(Form form,string output,string prefix){
