@@ -15,14 +15,14 @@ namespace TorvaRix.DeskTop {
     [STAThread] static int Main(string[] args){
       // Exit codes are 0 for success, diagnose or a closed settings window, 1 for an exception, 2
       // for blocked or nothing applied, and 3 when another instance holds the role lock.
-      string settingsDirectory=null,report=null;bool settings=false,diagnose=false;bool standalone=false;bool managedRequested=false;string testLog=null;string guiSmoke=null;
+      string settingsDirectory=null,report=null;bool settings=false,diagnose=false;bool standalone=false;bool managedRequested=false;string testOutput=null;string guiSmoke=null;
       try{
         for(int i=0;i<args.Length;i++){
           // A value option as the last argument throws at args[++i] and ends with exit code 1.
-          switch(args[i]){ case "--settings":settings=true;break;case "--standalone":standalone=true;break;case "--managed":managedRequested=true;break;case "--diagnose":diagnose=true;break;case "--settings-dir":settingsDirectory=Path.GetFullPath(args[++i]);break;case "--report":report=Path.GetFullPath(args[++i]);break;case "--self-test":testLog=Path.GetFullPath(args[++i]);break;case "--gui-smoke":guiSmoke=Path.GetFullPath(args[++i]);settings=true;break;default:throw new ArgumentException("지원하지 않는 옵션: "+args[i]); }
+          switch(args[i]){ case "--settings":settings=true;break;case "--standalone":standalone=true;break;case "--managed":managedRequested=true;break;case "--diagnose":diagnose=true;break;case "--settings-dir":settingsDirectory=Path.GetFullPath(args[++i]);break;case "--report":report=Path.GetFullPath(args[++i]);break;case "--self-test":testOutput=Path.GetFullPath(args[++i]);break;case "--gui-smoke":guiSmoke=Path.GetFullPath(args[++i]);settings=true;break;default:throw new ArgumentException("지원하지 않는 옵션: "+args[i]); }
         }
         // Self-test exits before directory selection, the session check and locking.
-        if(testLog!=null){Tests.Run(testLog);return 0;}
+        if(testOutput!=null){Tests.Run(testOutput);return 0;}
         settingsDirectory=Storage.SelectDirectory(AppDomain.CurrentDomain.BaseDirectory,settingsDirectory,standalone,managedRequested);
         // This rebinds to a standalone directory under guiSmoke\Product, so smoke runs use their
         // own settings.
